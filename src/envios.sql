@@ -1,0 +1,6 @@
+CREATE TABLE IF NOT EXISTS envios (
+	id INT AUTO_INCREMENT PRIMARY KEY,
+	fichero VARCHAR(255),
+	remitente VARCHAR(255),
+	destino VARCHAR(255)
+);
