@@ -355,6 +355,10 @@ namespace Envialo
 			}
 			catch (Exception e)
 			{
+				// Mono raises a pending abort again at the next lock or wait in this block, which
+				// would cut the cleanup short; cleared here, the cleanup runs to its end.
+				if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+					Thread.ResetAbort();
 				// Exception types are matched by full type name. Only these four remove the
 				// delivery record and the uploaded file; any other exception ends the thread with
 				// no cleanup.
