@@ -54,16 +54,26 @@ namespace Envialo
 
 		public void Put(string localFile, string remoteFile)
 		{
-			using (FileStream file = File.OpenRead(localFile))
-			using (NetworkStream data = OpenData("STOR " + remoteFile))
+			try
 			{
-				byte[] buffer = new byte[65536];
-				int read;
-				while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
+				using (FileStream file = File.OpenRead(localFile))
+				using (NetworkStream data = OpenData("STOR " + remoteFile))
 				{
-					data.Write(buffer, 0, read);
-					bytes_transferred += read;
+					byte[] buffer = new byte[65536];
+					int read;
+					while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						data.Write(buffer, 0, read);
+						bytes_transferred += read;
+					}
 				}
+			}
+			catch (Exception e) when (!(e is FTPException))
+			{
+				// A broken or aborted transfer leaves its reply unread, so the control connection
+				// closes too.
+				control.Close();
+				throw;
 			}
 			ReadReply("2");
 		}
