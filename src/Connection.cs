@@ -11,7 +11,7 @@ namespace Envialo
 	public class Connection
 	{
 		public string Server = "";
-		public int Port = 21;
+		public int Port;
 		public string User = "";
 		public string Password = "";
 		public string Path = "";

@@ -355,8 +355,9 @@ namespace Envialo
 			}
 			catch (Exception e)
 			{
-				// Mono raises a pending abort again at the next lock or wait in this block, which
-				// would cut the cleanup short; cleared here, the cleanup runs to its end.
+				// Under Mono the abort is still pending here, even when it arrives as an IOException,
+				// and a pending abort is raised again at the next wait; cleared, the cleanup runs
+				// to its end.
 				if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
 					Thread.ResetAbort();
 				// Exception types are matched by full type name. Only these four remove the
