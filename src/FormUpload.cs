@@ -36,6 +36,7 @@ namespace Envialo
 		private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 		private string ftpstart_exception = "";
 		private string deleteFile = "";
+		private bool sent = false;
 
         private Datos d = null;
 
@@ -171,6 +172,7 @@ namespace Envialo
             if (d.Remitente == "" || d.Destino == "")
             {
                 MessageBox.Show("Ocurrio un error al obtener los datos para el correo error(103)", "Enviar fichero", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                timer.Stop();
                 this.Close();
             }
   
@@ -225,6 +227,13 @@ namespace Envialo
 			catch(Exception  e)
 			{				
 				MessageBox.Show(e.ToString());				
+				ftp = null;
+			}
+			// ftp is null when FTPstart failed or showed its own error: nothing can be sent.
+			if (ftp == null)
+			{
+				this.Close();
+				return;
 			}
 
   			System.IO.FileInfo f = new System.IO.FileInfo(TheFile);
@@ -259,7 +268,7 @@ namespace Envialo
 			btAceptar.Visible = true;
 
             label1.Text = "";
-            lbFile.Text = "Envio realizado con éxito";
+            lbFile.Text = sent ? "Envio realizado con éxito" : "Ocurrió un error al subir el fichero";
 
 			this.Cursor = Cursors.Default;
 		}
@@ -281,6 +290,8 @@ namespace Envialo
 			catch(Exception error)
 			{
 				MessageBox.Show(error.ToString());
+				this.Close();
+				return;
 			}
 
 			startUpload();
@@ -299,8 +310,12 @@ namespace Envialo
 			{
 				ftp.TransferType = FTPTransferType.BINARY;
 
-				label1.Text = "Fichero:";
-				lbFile.Text = TheFile;
+				// The labels belong to the UI thread.
+				this.Invoke(new MethodInvoker(delegate
+				{
+					label1.Text = "Fichero:";
+					lbFile.Text = TheFile;
+				}));
 
 				fsend = new FileSend(TheFile);
 
@@ -346,8 +361,11 @@ namespace Envialo
 				catch(Exception e) 
 				{
 					MessageBox.Show(e.ToString());
+					// Not renamed, the file is not delivered: the catch below removes it and its record.
+					throw;
 				}
 				fsend.UpdateEnvio(conn,d);
+				sent = true;
 
 
 				ftp.done = true;
@@ -360,6 +378,8 @@ namespace Envialo
 				// to its end.
 				if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
 					Thread.ResetAbort();
+				// Every failure ends the upload, so the waiting loop in startUpload ends as well.
+				ftp.done = true;
 				// Exception types are matched by full type name. Only these four remove the
 				// delivery record and the uploaded file; any other exception ends the thread with
 				// no cleanup.

@@ -9,21 +9,28 @@ namespace Envialo.Tests
 	public class FormUploadTests
 	{
 		// Shows the dialog as Form1.Main does, and clicks the button named button once ready holds.
-		static DialogResult Send(string file, string button, Func<FormUpload, bool> ready)
+		// Message boxes are closed, and controls throw when another thread touches them.
+		static FormUpload Send(string file, string button, Func<FormUpload, bool> ready)
 		{
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Datos datos = new Datos { Remitente = "ana@example.com", Destino = "luis@example.com" };
 			FormUpload form = new FormUpload();
 			form.InitFormUpload(file.Replace('/', '\\'), datos);
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 20 };
 			timer.Tick += delegate
 			{
+				foreach (Form open in new System.Collections.ArrayList(Application.OpenForms))
+					if (!(open is FormUpload))
+						open.Close();
 				if (!ready(form))
 					return;
 				timer.Stop();
 				((Button)form.Controls[button]).PerformClick();
 			};
 			timer.Start();
-			return form.ShowDialog();
+			form.ShowDialog();
+			Control.CheckForIllegalCrossThreadCalls = false;
+			return form;
 		}
 
 		[Fact]
@@ -34,7 +41,7 @@ namespace Envialo.Tests
 			new Random().NextBytes(bytes);
 			File.WriteAllBytes(file, bytes);
 
-			Assert.Equal(DialogResult.OK, Send(file, "btAceptar", form => form.Controls["btAceptar"].Visible));
+			Assert.Equal(DialogResult.OK, Send(file, "btAceptar", form => form.Controls["btAceptar"].Visible).DialogResult);
 
 			string[] row = ((string)Servers.Query("SELECT CONCAT_WS('|', id, fichero, remitente, destino) FROM envios ORDER BY id DESC LIMIT 1")).Split('|');
 			Assert.Equal(new[] { row[0], row[0] + "_envialo_send.txt", "ana@example.com", "luis@example.com" }, row);
@@ -52,13 +59,22 @@ namespace Envialo.Tests
 				File.Delete(old);
 			object last = Servers.Query("SELECT IFNULL(MAX(id), 0) FROM envios");
 
-			Assert.Equal(DialogResult.Cancel, Send(file, "btCancelar", form => ((ProgressBar)form.Controls["progressBar1"]).Value > 0));
+			FormUpload cancelled = Send(file, "btCancelar", form => ((ProgressBar)form.Controls["progressBar1"]).Value > 0);
+			Assert.Equal(DialogResult.Cancel, cancelled.DialogResult);
+			Assert.NotEqual("Envio realizado con éxito", cancelled.Controls["lbFile"].Text);
 
 			Func<bool> left = () => Directory.GetFiles(Servers.FtpFolder, "*_envialo_cancel.bin").Length > 0
 				|| Convert.ToInt64(Servers.Query("SELECT COUNT(*) FROM envios WHERE id > ?", last)) > 0;
 			for (int i = 0; i < 300 && left(); i++)
 				Thread.Sleep(100);
 			Assert.False(left());
+		}
+
+		[Fact]
+		public void FailedStartClosesTheDialog()
+		{
+			// With no file name FTPstart shows its error and opens no connection.
+			Assert.Equal(DialogResult.Cancel, Send("", "btAceptar", form => false).DialogResult);
 		}
 	}
 }
