@@ -27,7 +27,7 @@ namespace Envialo
 	public class FTPClient
 	{
 		public bool done = false;
-		public int bytes_transferred = 0;
+		public long bytes_transferred = 0;
 
 		private TcpClient control;
 		private StreamReader reader;

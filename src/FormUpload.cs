@@ -194,7 +194,7 @@ namespace Envialo
 			else
 			{
 				// Up to five connect-and-login attempts, each with a fresh client. If all fail,
-				// the exception is rethrown to the caller.
+				// an exception with the last error's message is thrown to the caller.
 				for (int attempt = 0; attempt < 5; attempt++) 
 				{
 					ftpDone = true;
@@ -204,9 +204,9 @@ namespace Envialo
 						ftp.ConnectMode = FTPConnectMode.ACTIVE;
 						ftp.Login(conn.User, conn.Password);
 					} 
-					catch (System.Exception) 
+					catch (System.Exception e) 
 					{
-						ftpexception = this.ftpexception;
+						ftpexception = e.Message;
 						ftpDone = false;
 					}
 					if (ftpDone) break;
@@ -243,8 +243,8 @@ namespace Envialo
 			ftp.done = false;
 			ftp.bytes_transferred = 0;
 			progressBar1.Minimum = 0;
-			// Progress is counted in bytes, so Maximum is the file length cast to int.
-			progressBar1.Maximum = (int)f.Length;
+			// Progress is counted in kilobytes, so that files past 2 GB still fit the int Maximum.
+			progressBar1.Maximum = (int)(f.Length / 1024);
 			progressBar1.Value = 0;
 
 			progressBar1.Visible = true;
@@ -258,7 +258,7 @@ namespace Envialo
 			{
 				Application.DoEvents();				// note: without this, a lot of things fail
 				Thread.Sleep(50);					// to keep the app from using 95% CPU
-				progressBar1.Value = ftp.bytes_transferred;
+				progressBar1.Value = (int)(ftp.bytes_transferred / 1024);
 			}
 
 			progressBar1.Value = 0;			
