@@ -301,10 +301,10 @@ namespace Envialo
 		{			
 			string file = "";
 			string filename = "";
-			string theRealFile = "";
+			string theTempName = "";
 			string theTempFile = "";
-			string name = "";
-            FileSend fsend = null; ;			
+			string id = "";
+            FileSend fsend = null;			
 
 			try 
 			{
@@ -337,15 +337,15 @@ namespace Envialo
 					return;
 				}
 			
-				name = fsend.Id;			
+				id = fsend.Id;			
                 filename = fsend.FileName; 
                 // The file goes up under a temporary name and is renamed once complete. With Id
                 // "42" and TheFile "C:\docs\a.txt", the temp name is "42_temp_a.txt" and the final
                 // name is "42_a.txt".
-                theRealFile = name + "_temp_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
-				fsend.FinalName = name + "_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
+                theTempName = id + "_temp_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
+				fsend.FinalName = id + "_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
 
-				theTempFile = conn.Path + theRealFile;				 
+				theTempFile = conn.Path + theTempName;				 
 				// file stays empty until here, so a failure before this point skips the
 				// server-side delete below.
 				file = theTempFile.Substring(theTempFile.LastIndexOf("/")+1);
@@ -354,7 +354,7 @@ namespace Envialo
 				ftp.Put(filename,theTempFile);				
 				try 
 				{					
-					string realF = conn.Path + name + "_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
+					string realF = conn.Path + id + "_" + TheFile.Substring(TheFile.LastIndexOf("\\")+1);
 
 					ftp.Rename(theTempFile,realF);
 				} 
